@@ -53,13 +53,13 @@ namespace ReportTool.Tests
         [Fact]
         public void NestedSubreportsComeFromTheFolderThenTheFallback()
         {
-            var folder = Path.GetDirectoryName(Rdl.TempFile(""));
-            Rdl.Report("", Rdl.Subreport("Inner")).Save(Path.Combine(folder, "Outer.rdl"));
+            var outer = Rdl.TempFile("Outer.rdl");
+            Rdl.Report("", Rdl.Subreport("Inner")).Save(outer);
             var inner = Rdl.Report("<DataSets>" + Rdl.DataSet("Products", "Orders/Order/Line") + "</DataSets>");
             var output = Rdl.TempFile("report.pdf");
 
             var renderer = Renderer(Orders(Rdl.Subreport("Outer")), output, ReportOutputType.PDF);
-            renderer.SubReports = new DirectorySubreportProvider(folder)
+            renderer.SubReports = new DirectorySubreportProvider(Path.GetDirectoryName(outer))
             {
                 FallbackProvider = new DictionarySubreportProvider(new Dictionary<string, XDocument> { { "Inner", inner } })
             };

@@ -11,7 +11,6 @@ namespace ReportTool.Tests
     {
         static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Example = Path.Combine(Here, "example");
-        readonly string _outDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
         internal static string Run(string file, string arguments, out int exitCode)
         {
@@ -44,7 +43,7 @@ namespace ReportTool.Tests
         public void RendersTheExampleAsDemoPdfWhateverTypeAndWatermarkSay()
         {
             string output;
-            var outFile = Path.Combine(_outDir, "orders");
+            var outFile = Rdl.TempFile("orders");
             Assert.Equal(0, Tool(out output, Path.Combine(Example, "report.rdl"), Path.Combine(Example, "orders.xml"), outFile, "outputType=PNG", "watermark=None"));
 
             var text = PdfText(outFile + ".pdf");
@@ -59,7 +58,7 @@ namespace ReportTool.Tests
         public void StyleWrapsTheTemplateAsSubreportMainReport()
         {
             string output;
-            var outFile = Path.Combine(_outDir, "styled.pdf");
+            var outFile = Rdl.TempFile("styled.pdf");
             Assert.Equal(0, Tool(out output, Path.Combine(Example, "report.rdl"), Path.Combine(Example, "orders.xml"), outFile, "style=" + Path.Combine(Example, "style.rdl")));
 
             var text = PdfText(outFile);
@@ -75,7 +74,7 @@ namespace ReportTool.Tests
             string output;
             var template = Path.Combine(Example, "report.rdl");
             var data = Path.Combine(Example, "orders.xml");
-            var outFile = Path.Combine(_outDir, "out.pdf");
+            var outFile = Rdl.TempFile("out.pdf");
 
             Assert.Equal(1, Tool(out output, template, data));
             Assert.Contains("Too few arguments", output);
@@ -95,14 +94,14 @@ namespace ReportTool.Tests
         {
             string output;
             var data = Path.Combine(Example, "orders.xml");
-            var outFile = Path.Combine(_outDir, "out.pdf");
+            var outFile = Rdl.TempFile("out.pdf");
 
-            Assert.Equal(2, Tool(out output, Path.Combine(_outDir, "missing.rdl"), data, outFile));
+            Assert.Equal(2, Tool(out output, Rdl.TempFile("missing.rdl"), data, outFile));
             Assert.Contains("missing.rdl", output);
             Assert.DoesNotContain("Usage:", output);
 
             // The style report names a subreport that its folder lacks.
-            var style = Path.Combine(_outDir, "style.rdl");
+            var style = Rdl.TempFile("style.rdl");
             File.WriteAllText(style, File.ReadAllText(Path.Combine(Example, "style.rdl")).Replace("MainReport", "Absent"));
             Assert.Equal(2, Tool(out output, Path.Combine(Example, "report.rdl"), data, outFile, "style=" + style));
             Assert.Contains("Could not find a definition for subreport 'Absent'", output);

@@ -39,31 +39,36 @@ namespace SqlServerStandIn
             {
                 byte type;
                 byte[] message;
-                while ((message = Read(stream, out type)) != null)
+                try
                 {
-                    switch (type)
-                    {
-                        case 0x12: // PRELOGIN: VERSION and ENCRYPTION (not supported), then the terminator.
-                            Send(stream, new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 15, 0, 0x07, 0xD0, 0, 0, 0x02 });
-                            break;
-                        case 0x10: // LOGIN7: any login is accepted, at the TDS version the client asked for.
-                            Send(stream, LoginAck(new[] { message[7], message[6], message[5], message[4] }));
-                            break;
-                        case 0x01: // SQL batch: the headers, then the statement.
-                            int headers = BitConverter.ToInt32(message, 0);
-                            Send(stream, Result(new List<KeyValuePair<string, string>> {
-                                new KeyValuePair<string, string>("CommandText", Encoding.Unicode.GetString(message, headers, message.Length - headers)) }, 0xFD));
-                            break;
-                        case 0x03: // RPC
-                            Send(stream, Result(Rpc(message), 0xFE));
-                            break;
-                        case 0x06: // attention
-                            Send(stream, Tokens(w => Done(w, 0xFD, 0x20, 0)));
-                            break;
-                        default:
-                            throw new NotSupportedException("TDS packet type 0x" + type.ToString("X2"));
-                    }
+                    while ((message = Read(stream, out type)) != null)
+                        Send(stream, Answer(type, message));
                 }
+                catch (IOException)
+                {
+                    // The client dropped the connection.
+                }
+            }
+        }
+
+        static byte[] Answer(byte type, byte[] message)
+        {
+            switch (type)
+            {
+                case 0x12: // PRELOGIN: VERSION and ENCRYPTION (not supported), then the terminator.
+                    return new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 15, 0, 0x07, 0xD0, 0, 0, 0x02 };
+                case 0x10: // LOGIN7: any login is accepted, at the TDS version the client asked for.
+                    return LoginAck(new[] { message[7], message[6], message[5], message[4] });
+                case 0x01: // SQL batch: the headers, then the statement.
+                    int headers = BitConverter.ToInt32(message, 0);
+                    return Result(new List<KeyValuePair<string, string>> {
+                        new KeyValuePair<string, string>("CommandText", Encoding.Unicode.GetString(message, headers, message.Length - headers)) }, 0xFD);
+                case 0x03: // RPC
+                    return Result(Rpc(message), 0xFE);
+                case 0x06: // attention
+                    return Tokens(w => Done(w, 0xFD, 0x20, 0));
+                default:
+                    throw new NotSupportedException("TDS packet type 0x" + type.ToString("X2"));
             }
         }
 
