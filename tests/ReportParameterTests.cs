@@ -14,10 +14,10 @@ namespace ReportTool.Tests
         static readonly string OrdersDataSet = Rdl.DataSet("Orders", "Orders/Order",
             "<Fields><Field Name='Id'><DataField>Id</DataField></Field><Field Name='Buyer'><DataField>Customer</DataField></Field></Fields>");
 
-        static ReportParameterValue Resolve(string parameter)
+        static ReportParameterValue Resolve(string parameter, string xml = Orders)
         {
             var report = Rdl.Report("<DataSets>" + OrdersDataSet + "</DataSets><ReportParameters>" + parameter + "</ReportParameters>");
-            return new ReportInformation(report, new XMLDataSourceProvider(XDocument.Parse(Orders)), null).Parameters.Single();
+            return new ReportInformation(report, new XMLDataSourceProvider(XDocument.Parse(xml)), null).Parameters.Single();
         }
 
         [Fact]
@@ -32,6 +32,7 @@ namespace ReportTool.Tests
         public void AMultiValueComesFromEveryRow()
         {
             Assert.Equal(new[] { "1", "2" }, Resolve(Rdl.Parameter("Ids", "Orders", "Id", multiValue: true)).Values);
+            Assert.Empty(Resolve(Rdl.Parameter("Ids", "Orders", "Id", multiValue: true), "<Root/>").Values);
         }
 
         [Fact]

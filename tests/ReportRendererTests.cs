@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -44,10 +45,13 @@ namespace ReportTool.Tests
 
             var renderer = Renderer(Orders(), output, ReportOutputType.BMP);
             renderer.Margins = new Margins { top = .1, bottom = .1, left = .1, right = .1 };
-            renderer.PageSize = new PageSize { width = 4, height = 3 };
-            renderer.Render();
+            renderer.PageSize = new PageSize { width = 4.5, height = 3 };
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { renderer.Render(); }
+            finally { CultureInfo.CurrentCulture = culture; }
             using (var image = Image.FromFile(output + ".bmp"))
-                Assert.Equal(new Size(384, 288), image.Size);
+                Assert.Equal(new Size(432, 288), image.Size);
         }
 
         [Fact]

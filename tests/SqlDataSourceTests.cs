@@ -28,11 +28,13 @@ namespace ReportTool.Tests
                 "<QueryParameter Name='@Customer'><Value>=Parameters!Customer.Value</Value></QueryParameter>" +
                 "<QueryParameter Name='@Region'><Value>=Parameters!Region.Value</Value></QueryParameter></QueryParameters></Query></DataSet>" +
                 "<DataSet Name='Totals'><Query><CommandType>StoredProcedure</CommandType><CommandText>GetTotals</CommandText><QueryParameters>" +
-                "<QueryParameter Name='@Year'><Value>=Parameters!Year.Value</Value></QueryParameter></QueryParameters></Query></DataSet>" +
+                "<QueryParameter Name='@Year'><Value>=Parameters!Year.Value</Value></QueryParameter>" +
+                "<QueryParameter Name='@Quarter'><Value>=Parameters!Quarter.Value</Value></QueryParameter></QueryParameters></Query></DataSet>" +
+                "<DataSet Name='All'><Query><CommandText>SELECT Customer FROM Orders</CommandText></Query></DataSet>" +
                 "</DataSets><ReportParameters>" + Rdl.Parameter("Shown", "Orders", "Customer") + "</ReportParameters>");
             var port = _server.StandardOutput.ReadLine().Split(':').Last();
             var provider = new SQLDataSourceProvider("Server=127.0.0.1," + port + ";User ID=report;Password=report",
-                new[] { new ReportParameterValue("Customer", "Smith"), new ReportParameterValue("Year", 2026) });
+                new[] { new ReportParameterValue("Customer", "Smith"), new ReportParameterValue("Year", 2026), new ReportParameterValue("Quarter", (string)null) });
 
             var orders = ((DataTable)provider.DataSource("Orders", report).Value).Rows.Cast<DataRow>().Single();
             Assert.Equal("SELECT Customer FROM Orders WHERE Customer = @Customer AND Region = @Region", orders["CommandText"]);
@@ -41,6 +43,9 @@ namespace ReportTool.Tests
             var totals = ((DataTable)provider.DataSource("Totals", report).Value).Rows.Cast<DataRow>().Single();
             Assert.Equal("GetTotals", totals["CommandText"]);
             Assert.Equal("2026", totals["Year"]);
+            Assert.Equal(DBNull.Value, totals["Quarter"]);
+            var all = ((DataTable)provider.DataSource("All", report).Value).Rows.Cast<DataRow>().Single();
+            Assert.Equal("SELECT Customer FROM Orders", all["CommandText"]);
 
             var output = Rdl.TempFile("report.pdf");
             new ReportRenderer { TemplateFile = report, DataSources = provider, OutputFile = output, OutputType = ReportOutputType.PDF }.Render();

@@ -34,9 +34,11 @@ namespace ReportTool.Tests
         }
 
         [Fact]
-        public void WithoutElementPathTheFirstRepeatingLeafIsTaken()
+        public void WithoutElementPathTheFirstRepeatingLeafIsTakenElseTheFirstLeaf()
         {
             Assert.Equal(new[] { "Tag=a", "Tag=b" }, Records("", "<Root><Name>n</Name><Tags><Tag>a</Tag><Tag>b</Tag></Tags></Root>"));
+            Assert.Equal(new[] { "Name=n" }, Records("", "<Root><Name>n</Name><Tags><Tag>a</Tag></Tags></Root>"));
+            Assert.Equal(new[] { "Root=" }, Records("", "<Root/>"));
         }
 
         [Fact]

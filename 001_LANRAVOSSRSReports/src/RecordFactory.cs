@@ -59,14 +59,14 @@ namespace LANRAVO.SSRS.Reports
 
 			MethodAttributes getSetAttributes = MethodAttributes.Public | MethodAttributes.HideBySig;
 			// First, the getter method
-			MethodBuilder getMethod = typeBuilder.DefineMethod("get_value", getSetAttributes, typeof(string), Type.EmptyTypes);
+			MethodBuilder getMethod = typeBuilder.DefineMethod("get_" + propertyName, getSetAttributes, typeof(string), Type.EmptyTypes);
 			ILGenerator getILGenerator = getMethod.GetILGenerator();
 			getILGenerator.Emit(OpCodes.Ldarg_0);
 			getILGenerator.Emit(OpCodes.Ldfld, fieldBuilder);
 			getILGenerator.Emit(OpCodes.Ret);
 
 			// Now, the setter method
-			MethodBuilder setMethod = typeBuilder.DefineMethod("set_value", getSetAttributes, null, new Type[] { typeof(string) });
+			MethodBuilder setMethod = typeBuilder.DefineMethod("set_" + propertyName, getSetAttributes, null, new Type[] { typeof(string) });
 			ILGenerator setILGenerator = setMethod.GetILGenerator();
 			setILGenerator.Emit(OpCodes.Ldarg_0);
 			setILGenerator.Emit(OpCodes.Ldarg_1);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Data.SqlClient;
 using System.Xml.Linq;
@@ -89,7 +90,7 @@ namespace LANRAVO.SSRS.Reports
 				"  <StartPage>0</StartPage>";
 
 			if (this.Margins != null) {
-				deviceInfo += String.Format(@"<MarginTop>{0}in</MarginTop><MarginLeft>{1}in</MarginLeft><MarginRight>{2}in</MarginRight><MarginBottom>{3}in</MarginBottom>",
+				deviceInfo += String.Format(CultureInfo.InvariantCulture, @"<MarginTop>{0}in</MarginTop><MarginLeft>{1}in</MarginLeft><MarginRight>{2}in</MarginRight><MarginBottom>{3}in</MarginBottom>",
 			    	this.Margins.top,
 					this.Margins.left,
 					this.Margins.right,
@@ -97,7 +98,7 @@ namespace LANRAVO.SSRS.Reports
 			}
 			if (this.PageSize != null)
 			{
-				deviceInfo += String.Format(@"<PageHeight>{0}in</PageHeight><PageWidth>{1}in</PageWidth>",
+				deviceInfo += String.Format(CultureInfo.InvariantCulture, @"<PageHeight>{0}in</PageHeight><PageWidth>{1}in</PageWidth>",
 				                            this.PageSize.height,
 				                            this.PageSize.width
 				);

@@ -69,11 +69,9 @@ namespace LANRAVO.SSRS.Reports
         public XmlDataSourceReader(XMLDataSource dataSource)
         {
             // The first record's runtime type is used to look up fields for every row, so all
-            // records must share that type. An empty source leaves Current invalid, and
-            // construction fails.
+            // records must share that type. An empty source has no rows and no type.
             IEnumerator etor = dataSource.GetEnumerator();
-            etor.MoveNext();
-            _recordType = etor.Current.GetType();
+            _recordType = etor.MoveNext() ? etor.Current.GetType() : null;
             _dataSource = dataSource;
         }
 
@@ -109,10 +107,9 @@ namespace LANRAVO.SSRS.Reports
             {
                 get {
                 	// Property lookup is by exact, case-sensitive name on the first record's type.
-                	// A missing property gives an empty string, but a property whose value is null
-                	// throws on ToString.
+                	// A missing property or a null value gives an empty string.
                 	System.Reflection.PropertyInfo prop = _recordType.GetProperty(fieldName);
-                	if (prop != null) return prop.GetValue(_record, null).ToString();
+                	if (prop != null) return Convert.ToString(prop.GetValue(_record, null));
                 	return "";
                 }
             }

@@ -62,8 +62,8 @@ namespace LANRAVO.SSRS.Reports
 
 			var query = dataset.Element(ns + "Query");
 			var commandText = query.Element(ns + "CommandText").Value;
-			// A query without a QueryParameters element throws here, because Element returns null.
-			var queryParameters = query.Element(ns + "QueryParameters").Elements(ns + "QueryParameter");
+			// A query without a QueryParameters element has no parameters.
+			var queryParameters = query.Elements(ns + "QueryParameters").Elements(ns + "QueryParameter");
 
 			if (query.Element(ns + "CommandType") != null && query.Element(ns + "CommandType").Value == "StoredProcedure")
 			{
@@ -73,8 +73,8 @@ namespace LANRAVO.SSRS.Reports
 				{
 					var p = GetParameterSource(n);
 					// Stored procedure parameters take their name from the node's first attribute
-					// and pass a null value through unchanged.
-					var sqlParameter = new SqlParameter(n.Attributes().First().Value, SqlDbType.NVarChar) {Value = p.Value};
+					// and pass a null value on as a database NULL.
+					var sqlParameter = new SqlParameter(n.Attributes().First().Value, SqlDbType.NVarChar) {Value = (object)p.Value ?? DBNull.Value};
 					command.Parameters.Add(sqlParameter);
 				}
 			}

@@ -267,8 +267,10 @@ namespace LANRAVO.SSRS.Reports
             if (string.IsNullOrEmpty(_queryString))
             {
                 // With no ElementPath, use the first leaf element that has a same-named sibling,
-                // i.e. a repeating value. Its parent chain becomes the record path.
-                var el = _root.Descendants().FirstOrDefault(e => !e.HasElements && e.Parent.Elements(e.Name).Count() >= 2);
+                // i.e. a repeating value, else the first leaf element. Its parent chain becomes the
+                // record path.
+                var el = _root.Descendants().FirstOrDefault(e => !e.HasElements && e.Parent != null && e.Parent.Elements(e.Name).Count() >= 2)
+                    ?? _root.Descendants().First(e => !e.HasElements);
                 var path = el.Parent.GetFieldPath();
                 return new[] { new Field(el.Name.LocalName, path) };
             }

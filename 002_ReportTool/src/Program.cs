@@ -175,9 +175,14 @@ namespace ReportTool
             // Saved as JPEG and reloaded, so the embedded image is JPEG data rather than the BMP
             // the report was rendered to.
             scaledBmp.Save(temp, System.Drawing.Imaging.ImageFormat.Jpeg);
+            scaledBmp.Dispose();
             scaledBmp = System.Drawing.Image.FromFile(temp);
             ReportImage previewImage = new ReportImage(scaledBmp, "preview", ns) { };
             report.EmbedImage(previewImage);
+            bmp.Dispose();
+            scaledBmp.Dispose();
+            File.Delete(temp);
+            File.Delete(_tempImagePath);
 
             // The output is a copy of the input template with the image embedded, not the rendered
             // report.

@@ -144,7 +144,8 @@ namespace SqlServerStandIn
         }
 
         // An RPC request: sp_executesql (by name or by its id, 10), whose statement and parameter
-        // declarations come first, or a stored procedure by name. Only NVARCHAR parameters are read.
+        // declarations come first, or a stored procedure by name. Only NVARCHAR parameters are read;
+        // one sent as its default (status 0x02) is not supplied, so it gets no column.
         static List<KeyValuePair<string, string>> Rpc(byte[] message)
         {
             int position = BitConverter.ToInt32(message, 0);
@@ -165,11 +166,14 @@ namespace SqlServerStandIn
             {
                 var parameter = Encoding.Unicode.GetString(message, position + 1, message[position] * 2).TrimStart('@');
                 position += 1 + message[position] * 2 + 1;
+                bool supplied = (message[position - 1] & 0x02) == 0;
                 if (message[position] != 0xE7)
                     throw new NotSupportedException("RPC parameter of TDS type 0x" + message[position].ToString("X2"));
                 bool plp = BitConverter.ToUInt16(message, position + 1) == 0xFFFF;
                 position += 1 + 2 + 5;
-                received.Add(new KeyValuePair<string, string>(parameter, plp ? ReadPlp(message, ref position) : ReadShort(message, ref position)));
+                var value = plp ? ReadPlp(message, ref position) : ReadShort(message, ref position);
+                if (supplied)
+                    received.Add(new KeyValuePair<string, string>(parameter, value));
             }
 
             var columns = new List<KeyValuePair<string, string>>();
