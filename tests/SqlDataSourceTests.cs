@@ -35,16 +35,17 @@ namespace ReportTool.Tests
             var port = _server.StandardOutput.ReadLine().Split(':').Last();
             var provider = new SQLDataSourceProvider("Server=127.0.0.1," + port + ";User ID=report;Password=report",
                 new[] { new ReportParameterValue("Customer", "Smith"), new ReportParameterValue("Year", 2026), new ReportParameterValue("Quarter", (string)null) });
+            Func<string, DataRow> row = dataSet => ((DataTable)provider.DataSource(dataSet, report).Value).Rows.Cast<DataRow>().Single();
 
-            var orders = ((DataTable)provider.DataSource("Orders", report).Value).Rows.Cast<DataRow>().Single();
+            var orders = row("Orders");
             Assert.Equal("SELECT Customer FROM Orders WHERE Customer = @Customer AND Region = @Region", orders["CommandText"]);
             Assert.Equal("Smith", orders["Customer"]);
             Assert.Equal("", orders["Region"]);
-            var totals = ((DataTable)provider.DataSource("Totals", report).Value).Rows.Cast<DataRow>().Single();
+            var totals = row("Totals");
             Assert.Equal("GetTotals", totals["CommandText"]);
             Assert.Equal("2026", totals["Year"]);
             Assert.Equal(DBNull.Value, totals["Quarter"]);
-            var all = ((DataTable)provider.DataSource("All", report).Value).Rows.Cast<DataRow>().Single();
+            var all = row("All");
             Assert.Equal("SELECT Customer FROM Orders", all["CommandText"]);
 
             var output = Rdl.TempFile("report.pdf");
