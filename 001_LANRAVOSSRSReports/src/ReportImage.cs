@@ -33,10 +33,10 @@ namespace LANRAVO.SSRS.Reports
                 // format other than these four gives "image/unknown".
                 var guid = _image.RawFormat.Guid;
 
-                if ((System.Drawing.Imaging.ImageFormat.Bmp.Guid == guid)) return "image/bmp";
-                if ((System.Drawing.Imaging.ImageFormat.Jpeg.Guid == guid)) return "image/jpeg";
-                if ((System.Drawing.Imaging.ImageFormat.Gif.Guid == guid)) return "image/gif";
-                if ((System.Drawing.Imaging.ImageFormat.Png.Guid == guid)) return "image/png";
+                if (System.Drawing.Imaging.ImageFormat.Bmp.Guid == guid) return "image/bmp";
+                if (System.Drawing.Imaging.ImageFormat.Jpeg.Guid == guid) return "image/jpeg";
+                if (System.Drawing.Imaging.ImageFormat.Gif.Guid == guid) return "image/gif";
+                if (System.Drawing.Imaging.ImageFormat.Png.Guid == guid) return "image/png";
 
                 return "image/unknown";
             }
@@ -55,8 +55,7 @@ namespace LANRAVO.SSRS.Reports
                 stream.Seek(0L, SeekOrigin.Begin);
 
                 var r = new BinaryReader(stream);
-                var encodedData = Convert.ToBase64String(r.ReadBytes((int)stream.Length));
-                return encodedData;
+                return Convert.ToBase64String(r.ReadBytes((int)stream.Length));
             }
         }
 
@@ -64,12 +63,10 @@ namespace LANRAVO.SSRS.Reports
         {
             get
             {
-                var elem = new XElement(_ns + "EmbeddedImage",
+                return new XElement(_ns + "EmbeddedImage",
                     new XAttribute("Name", Name),
                     new XElement(_ns + "ImageData", ImageData),
                     new XElement(_ns + "MIMEType", MIMEType));
-
-                return elem;
             }
         }
 

@@ -67,12 +67,10 @@ namespace LANRAVO.SSRS.Reports
 
 			// All image output types go to the renderer as "IMAGE"; the actual image format
 			// travels in OutputFormat inside the device info.
-			var data = _report.Render(
+			return _report.Render(
 					OutputType.IsImageType() ? "IMAGE" : OutputType.ToString(),
 					deviceInfo,
 					out mimeType, out encoding, out extension, out streamIds, out warnings);
-
-			return data;
 		}
 
 		/// <summary>

@@ -85,7 +85,7 @@ namespace LANRAVO.SSRS.Reports
 					var p = GetParameterSource(n);
 					var parameter = n.Attribute("Name").Value;
 					// Text queries get an empty string in place of a null value.
-					command.Parameters.Add(new SqlParameter(parameter, SqlDbType.NVarChar) {Value = (object)p.Value ?? ""});
+					command.Parameters.Add(new SqlParameter(parameter, SqlDbType.NVarChar) {Value = p.Value ?? ""});
 				}
 			}
 

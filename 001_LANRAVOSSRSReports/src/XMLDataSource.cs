@@ -258,8 +258,7 @@ namespace LANRAVO.SSRS.Reports
         IEnumerable<TrackedRecord> GetFilteredDataset()
         {
             // All fields hang from one root, so the first field's root reaches every field.
-            var filteredDataset = MergedDataSetForPath(Fields.First().Root());
-            return filteredDataset;
+            return MergedDataSetForPath(Fields.First().Root());
         }
 
         IEnumerable<Field> ExtractQueryFields()
@@ -277,8 +276,7 @@ namespace LANRAVO.SSRS.Reports
 
             // Segments are separated by '/'. "@name" is an attribute and "name{a,b}" lists several
             // sub-paths.
-            var result = ExtractFieldPaths(_queryString.Split('/'), new RootFieldPath());
-            return result;
+            return ExtractFieldPaths(_queryString.Split('/'), new RootFieldPath());
         }
 
         IEnumerable<Field> ExtractFieldPaths(IEnumerable<string> pathComponents, FieldPath parent)
@@ -340,7 +338,7 @@ namespace LANRAVO.SSRS.Reports
 
             // With exactly one segment left, only descend; this level adds no fields.
             if (remainingPath.Count() == 1)
-                return subResults.Union(ExtractFieldPaths(remainingPath, new FieldPath(elementPath, parent))); ;
+                return subResults.Union(ExtractFieldPaths(remainingPath, new FieldPath(elementPath, parent)));
 
             // For the last segment, the leaf children and attributes of the first match become the
             // fields. Without any, the segment itself is the field.
@@ -410,8 +408,7 @@ namespace LANRAVO.SSRS.Reports
 
         IEnumerable<TrackedRecord> ValuesForField(Field path)
         {
-            var rows = _elements.ElementsForPath(path.Parent).SelectMany(e => GetFieldValues(e, path));
-            return rows;
+            return _elements.ElementsForPath(path.Parent).SelectMany(e => GetFieldValues(e, path));
         }
 
         private static IEnumerable<TrackedRecord> GetFieldValues(XElement el, Field path)

@@ -177,7 +177,7 @@ namespace ReportTool
             scaledBmp.Save(temp, System.Drawing.Imaging.ImageFormat.Jpeg);
             scaledBmp.Dispose();
             scaledBmp = System.Drawing.Image.FromFile(temp);
-            ReportImage previewImage = new ReportImage(scaledBmp, "preview", ns) { };
+            ReportImage previewImage = new ReportImage(scaledBmp, "preview", ns);
             report.EmbedImage(previewImage);
             bmp.Dispose();
             scaledBmp.Dispose();
