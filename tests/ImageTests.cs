@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ReportTool.Tests
 {
-    // L5: Watermark, the embedded images and the body's background image.
+    // Watermark, the embedded images and the body's background image.
     public class ImageTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ReportTool.Tests
 {
-    // L3: report parameters resolved by ReportInformation from the data sets, and handed on by ReportRenderer.
+    // Report parameters resolved by ReportInformation from the data sets, and handed on by ReportRenderer.
     public class ReportParameterTests
     {
         const string Orders = "<Orders><Order><Id>1</Id><Customer>Smith</Customer></Order><Order><Id>2</Id><Customer>Jones</Customer></Order></Orders>";

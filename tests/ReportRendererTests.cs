@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ReportTool.Tests
 {
-    // L1: ReportRenderer with XMLDataSourceProvider and the subreport providers, as a caller joins them.
+    // ReportRenderer with XMLDataSourceProvider and the subreport providers, as a caller joins them.
     public class ReportRendererTests
     {
         const string Data = "<Orders><Order><Id>1</Id><Line><Product>Widget</Product></Line></Order><Order><Id>2</Id><Line><Product>Gadget</Product></Line></Order></Orders>";

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ReportTool.Tests
 {
-    // L4: SQLDataSourceProvider against the SQL Server stand-in, started on a free port of 127.0.0.1.
+    // SQLDataSourceProvider against the SQL Server stand-in, started on a free port of 127.0.0.1.
     public class SqlDataSourceTests : IDisposable
     {
         readonly Process _server = Process.Start(new ProcessStartInfo("mono",

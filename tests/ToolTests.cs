@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ReportTool.Tests
 {
-    // T1, T2: the built ReportTool.exe, started under mono as its user starts it, unlicensed.
+    // The built ReportTool.exe, started under mono as its user starts it, unlicensed.
     public class ToolTests
     {
         static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace ReportTool.Tests
 {
-    // L2: XMLDataSourceProvider flattens the XML into one record a match of the data set's ElementPath.
+    // XMLDataSourceProvider flattens the XML into one record per match of the data set's ElementPath.
     public class XmlDataSourceTests
     {
         static string[] Records(string elementPath, string xml)
