@@ -35,7 +35,7 @@ namespace LANRAVO.SSRS.Reports
 		public IEnumerable<ReportParameterValue> Parameters { get; private set; }
 		public IDictionary<string, ReportInformation> SubReports { get; private set; }
 
-		public ReportInformation(XDocument reportDefinition, IDataSourceProvider dataSources, ReportObjectProvider<XDocument> subreportStreams)
+		public ReportInformation(XDocument reportDefinition, IDataSourceProvider dataSources, ReportObjectProvider<XDocument> subreportProvider)
 		{
 			_reportXml = reportDefinition;
 
@@ -44,7 +44,7 @@ namespace LANRAVO.SSRS.Reports
 			// handling then edits the XML based on those parameters.
 			InitializeDataSources(dataSources);
 			InitializeParameters();
-			InitializeSubreports(subreportStreams, dataSources);
+			InitializeSubreports(subreportProvider, dataSources);
 		}
 
 		#region Private Methods
@@ -82,20 +82,20 @@ namespace LANRAVO.SSRS.Reports
 			return new ReportParameterValue[] { };
 		}
 
-		void InitializeSubreports(ReportObjectProvider<XDocument> subreportStreams, IDataSourceProvider dataSources)
+		void InitializeSubreports(ReportObjectProvider<XDocument> subreportProvider, IDataSourceProvider dataSources)
 		{
 			SubReports = new Dictionary<string, ReportInformation>();
 			var subreports = _reportXml.Descendants(ns + "Subreport");
 			foreach (var subreport in subreports)
 			{
 				var subreportPath = subreport.Element(ns + "ReportName").Value;
-				var subreportStream = subreportStreams[subreportPath];
-				if (subreportStream == null)
+				var subreportXml = subreportProvider[subreportPath];
+				if (subreportXml == null)
 					throw new Exception(string.Format("Could not find a definition for subreport '{0}'", subreportPath));
 
 				// Subreports are built recursively with the same providers; a subreport that
 				// includes itself would never return.
-				var sri = new ReportInformation(subreportStream, dataSources, subreportStreams);
+				var sri = new ReportInformation(subreportXml, dataSources, subreportProvider);
 				// Add throws if one template contains two subreports with the same ReportName.
 				SubReports.Add(subreportPath, sri);
 

@@ -166,8 +166,8 @@ namespace LANRAVO.SSRS.Reports
 		void RenderSubreport(object sender, SubreportProcessingEventArgs reportArgs)
 		{
 			// Throws KeyNotFoundException for a path that was not loaded in InitializeReport.
-			var subReportDefinition = _allSubreports[reportArgs.ReportPath];
-			foreach (var ds in subReportDefinition.DataSources)
+			var subreportInfo = _allSubreports[reportArgs.ReportPath];
+			foreach (var ds in subreportInfo.DataSources)
 				reportArgs.DataSources.Add(ds);
 		}
 	}
